@@ -5,6 +5,18 @@ using System.Text;
 
 namespace TorviVo.OnlineInstaller
 {
+    internal sealed class ReleaseManifest
+    {
+        public int schema;
+        public string release;
+        public string channel;
+        public string arch;
+        public string backend;
+        public string min_bootstrap;
+        public string entrypoint;
+        public List<ComponentPackage> packages;
+    }
+
     internal sealed class ComponentPackage
     {
         public string id;

@@ -9,6 +9,8 @@ namespace TorviVo.OnlineInstaller
 {
     internal static class ManifestClient
     {
+        internal const string UserAgent = "OBBEZO-RVC-PRO-Installer/1.0.0";
+
         internal static void RestorePersistedConfiguration(string root)
         {
             // An address already set in the environment takes precedence, so a saved value never
@@ -77,7 +79,7 @@ namespace TorviVo.OnlineInstaller
         internal static WebClient NewClient()
         {
             WebClient client = new WebClient();
-            client.Headers[HttpRequestHeader.UserAgent] = "OBBEZO-RVC-PRO-Installer/1.0.0";
+            client.Headers[HttpRequestHeader.UserAgent] = UserAgent;
             client.Proxy = DownloadProxy();
             return client;
         }
