@@ -54,9 +54,9 @@ namespace TorviVo.OnlineInstaller
         {
             if (string.IsNullOrWhiteSpace(root)) return false;
             char[] separators = { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
-            string full = Path.GetFullPath(root).TrimEnd(separators);
-            string drive = Path.GetPathRoot(full).TrimEnd(separators);
-            return string.Equals(full, root.Trim().TrimEnd(separators), StringComparison.OrdinalIgnoreCase) && full.Length > drive.Length;
+            string full = Path.GetFullPath(root);
+            string folder = full.TrimEnd(separators);
+            return string.Equals(folder, root.TrimEnd(separators), StringComparison.OrdinalIgnoreCase) && folder.Length > Path.GetPathRoot(full).TrimEnd(separators).Length;
         }
 
         internal static bool IsAsciiInstallRoot(string root)

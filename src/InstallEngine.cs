@@ -83,7 +83,6 @@ namespace TorviVo.OnlineInstaller
                 {
                     byte[] buffer = new byte[81920];
                     DateTime started = DateTime.UtcNow;
-                    DateTime reported = DateTime.MinValue;
                     long received = 0;
                     while (true)
                     {
@@ -95,9 +94,7 @@ namespace TorviVo.OnlineInstaller
                         output.Write(buffer, 0, read);
                         existing += read;
                         received += read;
-                        if ((DateTime.UtcNow - reported).TotalMilliseconds < 200 && existing < package.size) continue;
-                        reported = DateTime.UtcNow;
-                        long speed = (long)(received / Math.Max(0.001, (reported - started).TotalSeconds));
+                        long speed = (long)(received / Math.Max(0.001, (DateTime.UtcNow - started).TotalSeconds));
                         Report("正在下载 " + package.id, Program.FormatBytes(existing) + " / " + Program.FormatBytes(package.size) + " · " + Program.FormatBytes(speed) + "/s", doneBytes + existing);
                     }
                 }

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace TorviVo.OnlineInstaller.Tests
+{
+    [Collection("release")]
+    public sealed class UninstallTests
+    {
+        private readonly ReleaseFixture fixture;
+
+        public UninstallTests(ReleaseFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void UninstallRemovesTheInstallAndItsKeyButKeepsTheDataOnNo()
+        {
+            string root = fixture.NewRoot();
+            ReleaseFixture.InstallCompletely(root);
+            Directory.CreateDirectory(Path.Combine(root, "data"));
+            File.WriteAllText(Path.Combine(root, "data", "settings.json"), "{}");
+            var dialogs = ReleaseFixture.AnswerDialogs(true, false, true);
+
+            // Scheduling the temp copy's deletion at reboot is Windows-only and fails here last.
+            Assert.IsAssignableFrom<TypeLoadException>(Record.Exception(() => UninstallWorker.Run(root)));
+
+            Assert.Equal(new[] { "卸载音创社", "保留用户数据", "卸载完成" }, dialogs.Result);
+            Assert.Equal(new[] { Path.Combine(root, "data") }, Directory.GetFileSystemEntries(root));
+            Assert.True(File.Exists(Path.Combine(root, "data", "settings.json")));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\OBBEZO RVC PRO"));
+        }
+
+        [Fact]
+        public void UninstallRefusesAFolderThatIsNoInstall()
+        {
+            string root = fixture.NewRoot();
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "OBBEZO-Launcher.exe"), "");
+            var dialogs = ReleaseFixture.AnswerDialogs(true);
+
+            Assert.IsAssignableFrom<TypeLoadException>(Record.Exception(() => UninstallWorker.Run(root)));
+
+            Assert.Equal(new[] { "卸载失败" }, dialogs.Result);
+            Assert.True(File.Exists(Path.Combine(root, "OBBEZO-Launcher.exe")));
+        }
+    }
+}
