@@ -87,7 +87,7 @@ namespace TorviVo.OnlineInstaller.Tests
             ReleaseFixture.InstallCompletely(root);
 
             Assert.True(File.Exists(Path.Combine(root, "app", "StandInApp.exe")));
-            Assert.True(File.Exists(Path.Combine(root, "runtime", "bin", "cudart.txt")));
+            Assert.True(File.Exists(Path.Combine(root, "runtime", "lib", "cudart.txt")));
             Assert.True(File.Exists(Path.Combine(root, "rvc", "models", "weights.bin")));
             Assert.Equal(2, JsonFiles.Read<ComponentInfo>(Path.Combine(root, "components", "models-inference.json")).file_count);
             Assert.Empty(Directory.GetFiles(Path.Combine(root, "downloads")));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace TorviVo.OnlineInstaller.Tests
         }
 
         [Fact]
-        public void UninstallRemovesTheInstallAndItsKeyButKeepsTheDataOnNo()
+        public async Task UninstallRemovesTheInstallAndItsKeyButKeepsTheDataOnNo()
         {
             string root = fixture.NewRoot();
             ReleaseFixture.InstallCompletely(root);
@@ -27,14 +28,14 @@ namespace TorviVo.OnlineInstaller.Tests
             // Scheduling the temp copy's deletion at reboot is Windows-only and fails here last.
             Assert.IsAssignableFrom<TypeLoadException>(Record.Exception(() => UninstallWorker.Run(root)));
 
-            Assert.Equal(new[] { "卸载音创社", "保留用户数据", "卸载完成" }, dialogs.Result);
+            Assert.Equal(new[] { "卸载音创社", "保留用户数据", "卸载完成" }, await dialogs);
             Assert.Equal(new[] { Path.Combine(root, "data") }, Directory.GetFileSystemEntries(root));
             Assert.True(File.Exists(Path.Combine(root, "data", "settings.json")));
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\OBBEZO RVC PRO"));
         }
 
         [Fact]
-        public void UninstallRefusesAFolderThatIsNoInstall()
+        public async Task UninstallRefusesAFolderThatIsNoInstall()
         {
             string root = fixture.NewRoot();
             Directory.CreateDirectory(root);
@@ -43,7 +44,7 @@ namespace TorviVo.OnlineInstaller.Tests
 
             Assert.IsAssignableFrom<TypeLoadException>(Record.Exception(() => UninstallWorker.Run(root)));
 
-            Assert.Equal(new[] { "卸载失败" }, dialogs.Result);
+            Assert.Equal(new[] { "卸载失败" }, await dialogs);
             Assert.True(File.Exists(Path.Combine(root, "OBBEZO-Launcher.exe")));
         }
     }
