@@ -11,7 +11,7 @@ namespace TorviVo.OnlineInstaller
 {
     internal static class Bootstrap
     {
-        internal const string LauncherName = "OBBEZO-Launcher.exe";
+        private const string LauncherName = "OBBEZO-Launcher.exe";
         private const string LegacyLauncherName = "RVC-Forge-Launcher.exe";
         private const string ShortcutName = "tallator";
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\OBBEZO RVC PRO";
