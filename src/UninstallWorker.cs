@@ -87,12 +87,19 @@ namespace TorviVo.OnlineInstaller
                     Directory.Move(dataFull, preserved);
                 }
 
-                Directory.Delete(root, true);
-
-                if (preserved != null && Directory.Exists(preserved))
+                try
                 {
-                    Directory.CreateDirectory(root);
-                    Directory.Move(preserved, dataFull);
+                    Directory.Delete(root, true);
+                }
+                finally
+                {
+                    // The data is moved back even when the delete stops part way, so it is never
+                    // left in the side folder.
+                    if (preserved != null && Directory.Exists(preserved))
+                    {
+                        Directory.CreateDirectory(root);
+                        Directory.Move(preserved, dataFull);
+                    }
                 }
                 if (removeData && state != null && !String.IsNullOrWhiteSpace(state.data_root))
                 {
