@@ -9,7 +9,7 @@ namespace TorviVo.OnlineInstaller
 {
     internal static class ManifestClient
     {
-        internal const string UserAgent = "OBBEZO-RVC-PRO-Installer/1.0.0";
+        internal const string UserAgent = "OBBEZO-RVC-PRO-Installer/" + Program.ProductVersion;
 
         internal static void RestorePersistedConfiguration(string root)
         {
@@ -134,7 +134,7 @@ namespace TorviVo.OnlineInstaller
             Version currentBootstrap;
             // An unparseable or missing min_bootstrap skips the version gate; for example, a
             // min_bootstrap of "1.2" rejects this 1.0.0 installer.
-            if (Version.TryParse(manifest.min_bootstrap, out minBootstrap) && Version.TryParse("1.0.0", out currentBootstrap) && currentBootstrap.CompareTo(minBootstrap) < 0)
+            if (Version.TryParse(manifest.min_bootstrap, out minBootstrap) && Version.TryParse(Program.ProductVersion, out currentBootstrap) && currentBootstrap.CompareTo(minBootstrap) < 0)
                 throw new InvalidOperationException("安装器版本过旧，请重新下载最新安装器。");
             // At least one package must be marked required, or the manifest is rejected.
             if (manifest.packages == null || !manifest.packages.Any(item => item.required)) throw new InvalidDataException("安装清单没有必需组件。");
